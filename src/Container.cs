@@ -99,7 +99,7 @@ namespace torneTec.EIF
             return this;
         }
 
-        // Caution: This mthod can only be called after using "Clone" first (since an object can be used  by two threads). 
+        // Caution: This method can only be called after using "Clone" first (since an object can be used by two threads).
         // Therefore you have the chance to remove the reference
         public void Remove(object Object)
         {
@@ -141,7 +141,7 @@ namespace torneTec.EIF
             }
         }
 
-        // Caution: This mthod can only be called after using "Clone" first. Therefore you have the chance to replace the reference
+        // Caution: This method can only be called after using "Clone" first. Therefore you have the chance to replace the reference
         public void Replace(object ObjectOld, object ObjectNew)
         {
             if (Parent != null)
