@@ -164,7 +164,6 @@ namespace torneTec.EIF
                 container.ReplacePerform(ObjectOld, ObjectNew);
         }
 
-
         private void Replace(object ObjectOld, object ObjectNew, Dictionary<Type, object> database)
         {
             if (database.ContainsValue(ObjectOld))
@@ -250,8 +249,6 @@ namespace torneTec.EIF
             {
                 return default(ObjType);
             }
-                
-
 
             Type match = null;
             if (slaveNamed[name].ContainsKey(key))
