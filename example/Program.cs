@@ -1,5 +1,4 @@
 using System;
-using torneTec.EIF;
 
 namespace torneTec.EIF.Example
 {

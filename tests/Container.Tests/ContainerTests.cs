@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using torneTec.EIF;
 using Xunit;
 
 namespace torneTec.EIF.Tests
